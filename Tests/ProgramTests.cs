@@ -51,6 +51,12 @@ public class ProgramTests
         return File.Exists(file) ? File.ReadAllText(file) : "";
     }
 
+    // A value is applied once the adapter has restarted, which rewrites the machine file.
+    private static Boolean Applied(String dir, String value, int times)
+    {
+        return Read(dir + DriverKey).Contains(">" + value + "<") && Regex.Matches(Read(ServiceLog), "WifiPowerManager SetPower").Count == times;
+    }
+
     [Fact]
     public void RestorePTPDisablesWithZeroAndEnablesOtherwise()
     {
@@ -81,7 +87,7 @@ public class ProgramTests
         {
             try
             {
-                WaitFor(() => Read(dir + DriverKey).Contains(">75<"));
+                WaitFor(() => Applied(dir, "75", 1));
                 Assert.Contains("SupportWifiPowerChange:True", Read(ServiceLog));
                 Assert.Contains("GetCONVERTIBLESLATEMODEStatus:SlateMode", Read(ServiceLog));
 
@@ -119,20 +125,17 @@ public class ProgramTests
         Program.FlipControlPTPForm.Start();
         Type type = typeof(Program.FlipControlPTPForm);
         Func<Form> form = () => (Form)type.GetField("mInstance", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-        // A value is applied once the adapter has restarted, which rewrites the machine file.
-        Func<String, int, Boolean> applied = (value, times) => Read(dir + DriverKey).Contains(">" + value + "<")
-            && Regex.Matches(Read(ServiceLog), "WifiPowerManager SetPower").Count == times;
         Action<String, Message> deliver = (mode, message) =>
         {
             File.WriteAllText(machine, Regex.Replace(Read(machine), "mode \\w+", mode));
             form().Invoke(new MethodInvoker(() => type.GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form(), new Object[] { message })));
         };
 
-        WaitFor(() => applied("75", 1));
+        WaitFor(() => Applied(dir, "75", 1));
         deliver("mode laptop", Message.Create(IntPtr.Zero, Program.FlipControlPTPForm.WM_SETTINGCHANGE, IntPtr.Zero, Marshal.StringToHGlobalUni("ConvertibleSlateMode")));
-        WaitFor(() => applied("100", 2));
+        WaitFor(() => Applied(dir, "100", 2));
         deliver("mode slate", Message.Create(IntPtr.Zero, 0x218, new IntPtr(0x12), IntPtr.Zero));
-        WaitFor(() => applied("75", 3));
+        WaitFor(() => Applied(dir, "75", 3));
 
         Program.FlipControlPTPForm.Stop();
         Assert.True(form().IsDisposed);
