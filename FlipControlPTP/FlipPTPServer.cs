@@ -40,14 +40,12 @@ namespace FlipControlPTP
         /// </summary>
         public Boolean SetPTPStatus(String hardwareID, Boolean enable)
         {
-            Boolean ret = DeviceHelper.SetDeviceEnabledByHardwareID(Tools.HIDGUID, hardwareID, enable);
-            return ret;
+            return DeviceHelper.SetDeviceEnabledByHardwareID(Tools.HIDGUID, hardwareID, enable);
         }
 
         public Boolean SetPTPStatusByUSage(String Usage, String UsagePage, Boolean enable)
         {
-            Boolean ret = DeviceHelper.SetDeviceEnabledByUsage(Usage, UsagePage, enable);
-            return ret;
+            return DeviceHelper.SetDeviceEnabledByUsage(Usage, UsagePage, enable);
         }
 
     }

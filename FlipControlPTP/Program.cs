@@ -95,8 +95,7 @@ namespace FlipControlPTP
                     {
                         if (Tools.CheckSupportPTPDevice())
                         {
-                            ServiceHost m_Host = new ServiceHost(typeof(FlipPTPServer));
-                            m_Host.Open();
+                            new ServiceHost(typeof(FlipPTPServer)).Open();
                             supportPTPDevice = true;
 
                         }
@@ -153,10 +152,9 @@ namespace FlipControlPTP
 
                 }
                 mInstance = this;
-                value = false;
                 // The form always stays hidden: whatever visibility is requested, false is passed
                 // on, so Application.Run never shows a window.
-                base.SetVisibleCore(value);
+                base.SetVisibleCore(false);
             }
 
             protected override void WndProc(ref Message m)
@@ -219,8 +217,7 @@ namespace FlipControlPTP
             {
                 // SM_CONVERTIBLESLATEMODE reads 0 when the machine is in slate mode and nonzero in
                 // laptop mode.
-                Boolean mode = (GetSystemMetrics(SM_CONVERTIBLESLATEMODE) == 0);
-                if (mode)
+                if (GetSystemMetrics(SM_CONVERTIBLESLATEMODE) == 0)
                 {
                     return "SlateMode";
                 }
