@@ -29,9 +29,9 @@ namespace RestorePTP
 			foreach (string id in StaticTools.Tools.PTPSetStatusHardwareIDList)
 			{
 				// Each listed ID is toggled even if earlier ones fail.
-				bool flag=StaticTools.DeviceHelper.SetDeviceEnabledByHardwareID(StaticTools.Tools.HIDGUID, id, enabled);
+				bool result=StaticTools.DeviceHelper.SetDeviceEnabledByHardwareID(StaticTools.Tools.HIDGUID, id, enabled);
 
-				StaticTools.Tools.ShowLog("RestorePTP SetDeviceEnabledByHardwareID hardwareID:"+ id+ "  , RESULT:"+flag, "_RestorePTP", false);
+				StaticTools.Tools.ShowLog("RestorePTP SetDeviceEnabledByHardwareID hardwareID:"+ id+ "  , RESULT:"+result, "_RestorePTP", false);
 			}
 
 			StaticTools.Tools.ShowLog("RestorePTP END", "_RestorePTP", false);

@@ -25,16 +25,16 @@ namespace StaticTools
 
         /// <summary>
         /// This appends a timestamped line to "Log" + fileSuffix + ".txt" beside the program, and
-        /// with flag true also writes it to the console.
+        /// with toConsole true also writes it to the console.
         /// </summary>
-        public static void ShowLog(String message, String fileSuffix, Boolean flag)
+        public static void ShowLog(String message, String fileSuffix, Boolean toConsole)
         {
             String line = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff ") + message;
             lock (logLock)
             {
                 File.AppendAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log" + fileSuffix + ".txt"), line + Environment.NewLine);
             }
-            if (flag)
+            if (toConsole)
             {
                 Console.WriteLine(line);
             }
